@@ -1621,7 +1621,7 @@ namespace MelleRen
                             delta += crownObjectList[i].delta;
                             ratchetDelta += crownObjectList[i].ratchet_delta;
                             counterCoalesced++;
-                            crownObjectList.RemoveAt(i);
+                            crownObjectList.RemoveAt(i--);
                         }
                     }
                 } else if(crownObjectList[0].message_type == "controlid_click_event") {
@@ -1639,7 +1639,7 @@ namespace MelleRen
                             }
                             delta += crownObjectList[i].delta;
                             counterCoalesced++;
-                            crownObjectList.RemoveAt(i);
+                            crownObjectList.RemoveAt(i--);
                         }
                     }
                 } else {
