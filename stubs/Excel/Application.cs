@@ -23,8 +23,8 @@ namespace Microsoft.Office.Interop.Excel
         public object ActiveSheet => ActiveWorkbook?.ActiveSheet;
         public Chart ActiveChart => ActiveWorkbook?.ActiveChart;
 
-        /// <summary>Set by Range.Select, which raises SheetSelectionChange.</summary>
-        public object Selection { get; internal set; }
+        /// <summary>The active sheet's selection, set by Range.Select, which raises SheetSelectionChange.</summary>
+        public object Selection => (ActiveSheet as Worksheet)?.Selection;
 
         public Range ActiveCell
         {
@@ -39,7 +39,7 @@ namespace Microsoft.Office.Interop.Excel
 
         internal void Select(Range target)
         {
-            Selection = target;
+            target.Worksheet.Selection = target;
             ActiveWorkbook.ActiveChart = null;
             SheetSelectionChange?.Invoke(target.Worksheet, target);
         }

@@ -25,6 +25,7 @@ namespace Microsoft.Office.Interop.Excel
         public string Name { get; }
         public int Index { get; }
         public ListObjects ListObjects { get; }
+        internal Range Selection { get; set; }
 
         /// <summary>What Range.Insert inserted, as "row 3" or "column B".</summary>
         public List<string> Inserted { get; } = new List<string>();
