@@ -97,14 +97,20 @@ namespace LogiOffice.Tests
             Assert.True(ThisAddIn.crownCreatedChart);
         }
 
-        [Fact]
-        public void TheDialOnTableStepsTheStyleFamily()
+        /// <summary>A table over the selection, selected as the user selects it.</summary>
+        private static Excel.Range Table()
         {
-            Excel.Application application = AddIn.Start();
-            Excel.Range data = AddIn.Select(application, "A1:C5");
+            Excel.Range data = AddIn.Select(AddIn.Start(), "A1:C5");
             ThisAddIn.FormatAsTable(data, "Sales", "TableStyleLight1");
             ThisAddIn.lastTableName = "Sales";
             ThisAddIn.lastDataCellParentTableLayout = "TableStyleLight1";
+            return data;
+        }
+
+        [Fact]
+        public void TheDialOnTableStepsTheStyleFamily()
+        {
+            Excel.Range data = Table();
             AddIn.Context("table");
             string sent = AddIn.Sent(() => AddIn.Device("turn tableStyle 0 1"));
             Assert.Equal("TableStyleLight8", data.ListObject.TableStyle.Name);
@@ -122,11 +128,7 @@ namespace LogiOffice.Tests
         [Fact]
         public void TableStylesJumpBetweenFamiliesAndColoursWrapWithinTheirFamily()
         {
-            Excel.Application application = AddIn.Start();
-            Excel.Range data = AddIn.Select(application, "A1:C5");
-            ThisAddIn.FormatAsTable(data, "Sales", "TableStyleLight1");
-            ThisAddIn.lastTableName = "Sales";
-            ThisAddIn.lastDataCellParentTableLayout = "TableStyleLight1";
+            Excel.Range data = Table();
             Excel.ListObject table = data.ListObject;
 
             string sent = AddIn.Sent(() => Assert.Equal("TableStyleMedium1", Step(table, "tableStyle", "TableStyleLight15", 1)));
