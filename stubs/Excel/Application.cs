@@ -1,7 +1,6 @@
 // Stand-in for Excel's Application, Workbooks, Workbook, Sheets and Window
 // (Microsoft.Office.Interop.Excel): plain state holders with only the members that the add-in
 // and the host example call. A new workbook has three sheets, as Excel 2010 made them.
-using System.Collections;
 using System.Collections.Generic;
 
 namespace Microsoft.Office.Interop.Excel
@@ -16,7 +15,7 @@ namespace Microsoft.Office.Interop.Excel
             ActiveWindow = new Window();
         }
 
-        public string Version { get; set; } = "16.0";
+        public string Version { get; } = "16.0";
         public Workbooks Workbooks { get; }
         public Window ActiveWindow { get; }
         public Workbook ActiveWorkbook { get; internal set; }
@@ -55,7 +54,7 @@ namespace Microsoft.Office.Interop.Excel
             this.application = application;
         }
 
-        public Workbook Add(object Template = null)
+        public Workbook Add()
         {
             count++;
             Workbook workbook = new Workbook(application, "Book" + count);
@@ -81,7 +80,6 @@ namespace Microsoft.Office.Interop.Excel
         public Application Application { get; }
         public string Name { get; }
         public Sheets Sheets { get; }
-        public Sheets Worksheets => Sheets;
         public object ActiveSheet { get; internal set; }
         public Chart ActiveChart { get; internal set; }
         public bool Saved { get; set; }
@@ -92,19 +90,14 @@ namespace Microsoft.Office.Interop.Excel
         }
     }
 
-    public class Sheets : IEnumerable
+    public class Sheets
     {
         internal readonly List<Worksheet> items = new List<Worksheet>();
 
         public int Count => items.Count;
 
-        /// <summary>By position from 1, or by name.</summary>
-        public object this[object Index] => Index is string name ? items.Find(sheet => sheet.Name == name) : items[(int)Index - 1];
-
-        public IEnumerator GetEnumerator()
-        {
-            return items.GetEnumerator();
-        }
+        /// <summary>By position from 1.</summary>
+        public object this[object Index] => items[(int)Index - 1];
     }
 
     public class Window

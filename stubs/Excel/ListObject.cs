@@ -16,10 +16,8 @@ namespace Microsoft.Office.Interop.Excel
             this.worksheet = worksheet;
         }
 
-        public int Count => items.Count;
-
-        /// <summary>By position from 1, or by name.</summary>
-        public ListObject this[object Index] => Index is string name ? items.Find(table => table.Name == name) : items[(int)Index - 1];
+        /// <summary>By name.</summary>
+        public ListObject this[object Index] => items.Find(table => table.Name == (string)Index);
 
         /// <summary>Adds a table over Source, named TableN and styled as Excel's default.</summary>
         public ListObject Add(XlListObjectSourceType SourceType, object Source, object LinkSource, XlYesNoGuess XlListObjectHasHeaders)

@@ -33,16 +33,16 @@ namespace Microsoft.Office.Interop.Excel
         /// <summary>The paste type of the last Range.PasteSpecial.</summary>
         public XlPasteType? LastPaste { get; internal set; }
 
-        public object ChartObjects(object Index = null)
+        public object ChartObjects()
         {
-            return Index == null ? (object)chartObjects : chartObjects.Item(Index);
+            return chartObjects;
         }
 
-        public Range get_Range(object Cell1, object Cell2 = null)
+        public Range get_Range(object Cell1)
         {
             string[] parts = ((string)Cell1).Split(':');
             int[] first = Range.ParseCell(parts[0]);
-            int[] last = Range.ParseCell(Cell2 == null ? parts[parts.Length - 1] : (string)Cell2);
+            int[] last = Range.ParseCell(parts[parts.Length - 1]);
             return new Range(this, first[0], first[1], last[0], last[1]);
         }
 
@@ -114,18 +114,12 @@ namespace Microsoft.Office.Interop.Excel
             }
         }
 
-        /// <summary>Reads the first cell; a two-dimensional array fills the range from its first cell.</summary>
+        /// <summary>A two-dimensional array fills the range from its first cell.</summary>
         public object Value2
         {
-            get
-            {
-                object value;
-                Worksheet.values.TryGetValue(ColumnName(Column) + Row, out value);
-                return value;
-            }
             set
             {
-                object[,] block = value as object[,] ?? new object[,] { { value } };
+                object[,] block = (object[,])value;
                 for (int r = 0; r < block.GetLength(0); r++)
                 {
                     for (int c = 0; c < block.GetLength(1); c++)
