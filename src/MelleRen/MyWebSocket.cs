@@ -1213,7 +1213,10 @@ namespace MelleRen
             {
                 //Some crown events dont have a tool attached, maybe some other things happen in the background?
                 //So we just have to assume only a couple different TYPES of events from the crown reaches here
-                crownObjectList.Add(crownRootObject);
+                lock (crownObjectList)
+                {
+                    crownObjectList.Add(crownRootObject);
+                }
                 return;
             }
 
@@ -1579,11 +1582,16 @@ namespace MelleRen
         
         /// <summary>
         /// Drains crownObjectList every 70 ms on a timer thread and passes at most one merged event
-        /// per tick to updateUIWithDeserializedData. The processing flag keeps a tick from starting
-        /// while an earlier drain still has it set.
+        /// per tick to updateUIWithDeserializedData. A tick holds the queue's lock for the whole
+        /// drain, so wrapperUpdateUI's Add waits for it, and a tick that cannot take the lock at
+        /// once is skipped; so is one that finds the processing flag set.
         /// </summary>
         public static void timer_Elapsed(Object sender, ElapsedEventArgs e)
         {
+            if (!System.Threading.Monitor.TryEnter(crownObjectList))
+            {
+                return;
+            }
             try
             {
                 //if we are already processing events.. skip
@@ -1657,6 +1665,10 @@ namespace MelleRen
             }
             catch (Exception e2)
             { String msg = e2.Message; }
+            finally
+            {
+                System.Threading.Monitor.Exit(crownObjectList);
+            }
 
             ThisAddIn.processing = false;
         }
@@ -1870,7 +1882,7 @@ namespace MelleRen
                                         //Create a chart at first saved selection
                                         if (crownRootObject.ratchet_delta == 0)
                                         { break; }
-                                        CreateParentLevelChart(crownRootObject.ratchet_delta, crownRootObject.task_options.current_tool, crownRootObject.task_options.current_tool);
+                                        CreateParentLevelChart(crownRootObject.ratchet_delta, crownRootObject.task_options.current_tool, crownRootObject.task_options.current_tool_option);
                                         break;
                                     }
                                 case "createTable":
@@ -1898,7 +1910,7 @@ namespace MelleRen
                                 case "createChart":
                                     {
                                         //Create a chart at first saved selection
-                                        CreateParentLevelChart(crownRootObject.ratchet_delta, crownRootObject.task_options.current_tool, crownRootObject.task_options.current_tool);
+                                        CreateParentLevelChart(crownRootObject.ratchet_delta, crownRootObject.task_options.current_tool, crownRootObject.task_options.current_tool_option);
                                         break;
                                     }
                                 case "tableColor":

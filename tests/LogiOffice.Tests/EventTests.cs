@@ -1,6 +1,8 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
+using System.Threading;
+using System.Threading.Tasks;
 using MelleRen;
 using Xunit;
 using Excel = Microsoft.Office.Interop.Excel;
@@ -143,6 +145,33 @@ namespace LogiOffice.Tests
             MyWebSocket.timer_Elapsed(null, null);
             Assert.Empty(MyWebSocket.crownObjectList);
             Assert.Equal(360, application.ActiveWindow.Zoom);
+        }
+
+        [Fact]
+        public void TurnsQueuedWhileTicksAndReleasesRunOnOtherThreadsAreEachAppliedOnce()
+        {
+            Excel.Application application = AddIn.Start();
+            string turn = Action("crown_turn_action", "\"currentTool\":\"cell\",\"currentToolOption\":\"horizontalScroll\",\"delta\":\"1\",\"ratchetDelta\":\"0\"");
+            bool done = false;
+            Task[] ticks = Enumerable.Range(0, 2).Select(_ => Task.Run(() =>
+            {
+                while (!Volatile.Read(ref done))
+                {
+                    MyWebSocket.timer_Elapsed(null, null);
+                }
+            })).ToArray();
+            for (int i = 0; i < 2000; i++)
+            {
+                MyWebSocket.wrapperUpdateUI(turn);
+                MyWebSocket.wrapperUpdateUI(Action("crown_touch_action", ""));
+            }
+            Volatile.Write(ref done, true);
+            Task.WaitAll(ticks);
+            while (MyWebSocket.crownObjectList.Count > 0)
+            {
+                MyWebSocket.timer_Elapsed(null, null);
+            }
+            Assert.Equal(2001, application.ActiveWindow.ScrollColumn);
         }
 
         [Fact]
