@@ -19,7 +19,6 @@ namespace LogiOffice
         public static String instanceGuidAction;
         public static String instanceGuidEvents = "";
         public static String lastcontext;
-        public static String currentContext;
         public static bool sendContextChange;
         public static bool processing;
         public static bool resetChartEventsFromSheetActivate;

@@ -1562,15 +1562,12 @@ namespace MelleRen
                 //Reset hook to created charts if needed
                 if (Globals.ThisAddIn.Application.ActiveWorkbook.ActiveChart != null)
                 {
-                    var lastcontext = ThisAddIn.lastcontext;
-                    var currentcontext = ThisAddIn.currentContext;
-                    
-                    var unitTestChart = Globals.ThisAddIn.Application.ActiveWorkbook.ActiveChart;
-                    if (lastcontext != "unsupportedChart")
+                    var activeChart = Globals.ThisAddIn.Application.ActiveWorkbook.ActiveChart;
+                    if (ThisAddIn.lastcontext != "unsupportedChart")
                     {
-                        if ((unitTestChart != null && ThisAddIn.lastDrawnChart == null) || unitTestChart.ChartType != ThisAddIn.currentUnsupportedChartType)
+                        if ((activeChart != null && ThisAddIn.lastDrawnChart == null) || activeChart.ChartType != ThisAddIn.currentUnsupportedChartType)
                         {
-                            ThisAddIn.currentUnsupportedChartType = unitTestChart.ChartType;
+                            ThisAddIn.currentUnsupportedChartType = activeChart.ChartType;
                             ThisAddIn.Event_ChartActivateOnExisting();
                         }
                     }
