@@ -1137,8 +1137,6 @@ namespace MelleRen
         /// </summary>
         public static void UpdateQuickLayout(String currentTool, int ratchetDelta)
         {
-            List<ToolOption> toolOptions = new List<ToolOption>();
-            ToolOption topt = new ToolOption();
             int chartLayout = 0;
 
             try
@@ -1700,9 +1698,6 @@ namespace MelleRen
         /// </summary>
         public static void updateUIWithDeserializedData(TravaCrownRootObject crownRootObject)
         {
-            List<ToolOption> toolOptions = new List<ToolOption>();
-            ToolOption topt = new ToolOption();
-
             if (crownRootObject.message_type == "deactivate_plugin")
             {
                 return;
