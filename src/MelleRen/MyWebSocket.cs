@@ -1172,7 +1172,7 @@ namespace MelleRen
                     }
 
                     chartLayout = ThisAddIn.travaTopLevelChartLayoutList[containingArrayIndex];
-                    ((Excel._Chart)ThisAddIn.lastDrawnChart).ApplyLayout(chartLayout, Type.Missing);
+                    ThisAddIn.lastDrawnChart.ApplyLayout(chartLayout, Type.Missing);
                     // Updated only after ApplyLayout returns, so a failed apply leaves the
                     // position unchanged.
                     ThisAddIn.lastChartLayout = chartLayout;
@@ -1180,7 +1180,7 @@ namespace MelleRen
                 else
                 {
                     chartLayout = ThisAddIn.travaTopLevelChartLayoutList[0];
-                    ((Excel._Chart)ThisAddIn.lastDrawnChart).ApplyLayout(chartLayout, Type.Missing);
+                    ThisAddIn.lastDrawnChart.ApplyLayout(chartLayout, Type.Missing);
                     ThisAddIn.lastChartLayout = chartLayout;
                 }
 

@@ -1,4 +1,4 @@
-// Stand-in for Excel's ChartObjects, ChartObject, Chart, _Chart and ChartEvents_Event
+// Stand-in for Excel's ChartObjects, ChartObject, Chart and ChartEvents_Event
 // (Microsoft.Office.Interop.Excel). As in Excel's interop, ChartStyle and ChartColor are
 // objects, and the Activate event is reached through ChartEvents_Event. A new chart has
 // Excel's default style 201 and colour 10; Activate makes the chart active and raises the event.
@@ -12,11 +12,6 @@ namespace Microsoft.Office.Interop.Excel
     public interface ChartEvents_Event
     {
         event ChartEvents_ActivateEventHandler Activate;
-    }
-
-    public interface _Chart
-    {
-        void ApplyLayout(int Layout, object ChartType);
     }
 
     public class ChartObjects : IEnumerable
@@ -72,7 +67,7 @@ namespace Microsoft.Office.Interop.Excel
         }
     }
 
-    public class Chart : _Chart, ChartEvents_Event
+    public class Chart : ChartEvents_Event
     {
         private ChartEvents_ActivateEventHandler activateHandlers;
 
