@@ -2463,8 +2463,8 @@ namespace MelleRen
         public static void connectWithManager() {
             try
             {
-                string[] buff = { "json" };
-                client = new WebSocketSharp.WebSocket(MyWebSocket.host, buff);
+                string[] protocols = { "json" };
+                client = new WebSocketSharp.WebSocket(MyWebSocket.host, protocols);
                 client.OnOpen += (ss, ee) =>
                 {
                     openUI(String.Format("Connected to {0} successfully", MyWebSocket.host));
@@ -2481,10 +2481,10 @@ namespace MelleRen
                 // Activation is sent only when the process runs in the active console session.
                 // Otherwise the socket stays open but unregistered, and KeepAliveAndReconnect does
                 // not retry because the client is alive.
-                var lastRemoteSessionId = WTSGetActiveConsoleSessionId();
+                var consoleSessionId = WTSGetActiveConsoleSessionId();
 
                 // Check if we're running in the local session
-                if (process.SessionId == lastRemoteSessionId)
+                if (process.SessionId == consoleSessionId)
                 {
                     sendSessionActivationMessages();
                 }
