@@ -359,7 +359,7 @@ namespace MelleRen
         {
             // Read before the try. A selection that is not a range gives null here, and the
             // ListObject access below then ends the call in the catch.
-            Excel.Range rangeName = Globals.ThisAddIn.Application.Selection as Excel.Range;
+            Excel.Range selectedRange = Globals.ThisAddIn.Application.Selection as Excel.Range;
 
             try
             {
@@ -370,19 +370,19 @@ namespace MelleRen
                     ThisAddIn.lastTableName = Guid.NewGuid().ToString();
                     // A new GUID name avoids clashing with existing table names. Every later style
                     // change addresses the table through lastTableName.
-                    ThisAddIn.FormatAsTable(rangeName, ThisAddIn.lastTableName,
+                    ThisAddIn.FormatAsTable(selectedRange, ThisAddIn.lastTableName,
                         ThisAddIn.travaTopLevelTableStyleList[0]);
                     // Stores the style name read back from the table. Once it is non-empty, later
                     // turns take the stepping branch instead of creating another table.
-                    ThisAddIn.lastDataCellParentTableLayout = rangeName.ListObject.TableStyle.Name;
+                    ThisAddIn.lastDataCellParentTableLayout = selectedRange.ListObject.TableStyle.Name;
 
-                    ThisAddIn.lastDataCell = rangeName;
+                    ThisAddIn.lastDataCell = selectedRange;
                     ThisAddIn.lastDataCellChildTableLayout = null;
                 }
                 else
                 {
                     //Default table map exists for this table
-                    var tableStyles = ThisAddIn.getCurrent(rangeName.ListObject.TableStyle.Name);
+                    var tableStyles = ThisAddIn.getCurrent(selectedRange.ListObject.TableStyle.Name);
                     // getCurrent gives (family, colour) indices into colorList for the style now
                     // on the selection's table. As in UpdateChildTable, the style is read from
                     // that table and written to lastTableName.
@@ -848,8 +848,8 @@ namespace MelleRen
                 // Reads the style from the table under the selection but writes to the table named
                 // lastTableName, so the step only follows on when they are the same table. A
                 // selection outside a table throws here into the catch.
-                Excel.Range rangeName = Globals.ThisAddIn.Application.Selection as Excel.Range;
-                var tableStyles = ThisAddIn.getCurrent(rangeName.ListObject.TableStyle.Name);
+                Excel.Range selectedRange = Globals.ThisAddIn.Application.Selection as Excel.Range;
+                var tableStyles = ThisAddIn.getCurrent(selectedRange.ListObject.TableStyle.Name);
                 var currentTableFamily = tableStyles.Item1;
                 var currentTableColor = tableStyles.Item2;
 
